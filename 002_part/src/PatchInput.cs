@@ -1,0 +1,14 @@
+using System;
+
+[Serializable]
+public class PatchInput
+{
+    /// <summary>
+    /// Zero means keep the package's existing version code.
+    /// </summary>
+    public int VersionCode;
+    public string VersionName;
+    public string Path;
+    public SigningInformation SigningInfo = new SigningInformation();
+    public bool CleanupIntermediateItems = true;
+}
