@@ -18,7 +18,9 @@ static class AAPProtoc
         }
         else
         {
-            args = $"-c '\"{executable}\" {args} < \"\"\"{inputFile}\"\"\" > \"\"\"{outputFile}\"\"\"'";
+            // .NET splits the arguments by its own rules, not a shell's, so the script is one
+            // double-quoted argument with its inner quotes escaped.
+            args = $"-c \"\\\"{executable}\\\" {args} < \\\"{inputFile}\\\" > \\\"{outputFile}\\\"\"";
             executable = "bash";
         }
         return AAPUtilities.RunProcess(context, executable, args, workingDirectory, out output);
