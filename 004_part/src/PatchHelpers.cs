@@ -1,4 +1,3 @@
-using PatchBackend;
 using SFB;
 using System.Collections;
 using System.Collections.Generic;
@@ -140,7 +139,7 @@ public static class PatchHelpers
     }
 
     // Converts the AAPLogger entries to our LogEntry entries
-    public static void ExtractAAPLogs(List<LogEntry> outEntries, PatcherLocalizedStrings localizedStrings, bool flush)
+    public static void ExtractAAPLogs(List<LogEntry> outEntries, PatcherLocalizedStrings localizedStrings, bool flush = false)
     {
         IReadOnlyList<AAPLogger.Entry> entries = AAPLogger.GetEntries(flush);
         foreach (AAPLogger.Entry entry in entries)

@@ -1,4 +1,3 @@
-using PatchBackend;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Unity.Properties;

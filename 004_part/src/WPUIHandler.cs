@@ -1,5 +1,4 @@
 using System.Collections;
-using AndroidPlayer;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+public class EngineScriptTests
+{
+    [Fact]
+    public void VersionCheckerTellsOfANewerVersion()
+    {
+        _ = PatchServer.Root;
+        AAPLogger.Clear();
+        var host = new GameObject("host").AddComponent<MonoBehaviour>();
+
+        host.StartCoroutine(VersionChecker.CheckForNewerVersionAndLog());
+        EngineLoop.RunUntilIdle();
+
+        Assert.Contains("A newer version of the Unity Application Patcher is available: 999.0", AndroidApps.Log());
+        Assert.True(VersionChecker.TryGetNewerVersion(out var newest));
+        Assert.Equal("999.0", newest);
+        Assert.Equal(PatchServer.DownloadUrl, VersionChecker.GetPatcherDownloadURL());
+        UnityEngine.Object.Destroy(host.gameObject);
+    }
+
+    [Fact]
+    public void BatchmodeLoggerWritesToStandardOutput()
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            new BatchmodeLogger().Log("Patching {0}", "x");
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        Assert.Contains("Patching x", output.ToString());
+    }
+}
