@@ -55,4 +55,24 @@ static class PatchServer
     }
 
     public static void Write(string url, string text) => Write(url, System.Text.Encoding.UTF8.GetBytes(text));
+
+    /// <summary>Adds a line to a served list.</summary>
+    public static void Append(string url, string line)
+    {
+        var path = Path.Combine(Root, new Uri(url).Host, new Uri(url).AbsolutePath.TrimStart('/'));
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.AppendAllText(path, line + "\n");
+    }
+}
+
+/// <summary>Runs a coroutine on the engine stand-in's frame loop until it ends.</summary>
+static class Frames
+{
+    public static void Run(System.Collections.IEnumerator routine)
+    {
+        var host = new UnityEngine.GameObject("host").AddComponent<UnityEngine.MonoBehaviour>();
+        host.StartCoroutine(routine);
+        UnityEngine.EngineLoop.RunUntilIdle();
+        UnityEngine.Object.Destroy(host.gameObject);
+    }
 }
