@@ -50,4 +50,7 @@ for tool in ZipflingerCli:zipflinger-cli SignflingerCli:signflinger-cli BundleTo
   "$java_home/bin/javac" -nowarn -d "$build/$class" "stubs/android/$class.java"
   "$java_home/bin/jar" --create --file "$sa/Android/$jar.jar" --main-class "$class" -C "$build/$class" .
 done
+
+# The native DPIPlugin.dylib stand-in, copied into the example's output by its project.
+gcc -shared -fPIC -O2 -o "$build/DPIPlugin.dylib" stubs/DPIPlugin.c
 echo "setup: tools laid out under $sa"

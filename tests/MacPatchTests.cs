@@ -16,7 +16,7 @@ public class MacPatchTests
     }
 
     /// <summary>A player whose hash is listed as needing a patch (or as patched), with the patch served.</summary>
-    static byte[] Player(string code, string installName = BundleInstallName, string list = "list.txt")
+    internal static byte[] Player(string code, string installName = BundleInstallName, string list = "list.txt")
     {
         var player = Thin(code: code, installName: installName);
         var path = Write(Path.Combine(AndroidApps.NewDirectory(), "UnityPlayer.dylib"), player);
@@ -26,7 +26,7 @@ public class MacPatchTests
         return player;
     }
 
-    static string Bundle(byte[] player, byte[] signature = null)
+    internal static string Bundle(byte[] player, byte[] signature = null)
     {
         var app = Path.Combine(AndroidApps.NewDirectory(), "Game.app");
         Write(Path.Combine(app, "Contents", "Info.plist"), System.Text.Encoding.UTF8.GetBytes(

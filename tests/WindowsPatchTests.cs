@@ -16,7 +16,7 @@ public class WindowsPatchTests
         PatchServer.Append(Feed + "patched_list.txt", "");
     }
 
-    static string List(string path, string served = null, string list = "list.txt")
+    internal static string List(string path, string served = null, string list = "list.txt")
     {
         var exe = path.EndsWith(".exe");
         Assert.True((exe ? WindowsImageHelper.HashUnityPlayerExecutable(path, out var sha1) : WindowsImageHelper.HashUnityPlayerDll(path, out sha1)) == WindowsImageError.Ok);

@@ -299,7 +299,7 @@ namespace UnityEngine
             if (s_Started)
                 return;
             s_Started = true;
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
                 foreach (var type in assembly.GetTypes())
                     foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                         if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)))
