@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using UnityEngine;
 using Xunit;
 
 public class EngineScriptTests
@@ -10,16 +9,13 @@ public class EngineScriptTests
     {
         _ = PatchServer.Root;
         AAPLogger.Clear();
-        var host = new GameObject("host").AddComponent<MonoBehaviour>();
 
-        host.StartCoroutine(VersionChecker.CheckForNewerVersionAndLog());
-        EngineLoop.RunUntilIdle();
+        Frames.Run(VersionChecker.CheckForNewerVersionAndLog());
 
         Assert.Contains("A newer version of the Unity Application Patcher is available: 999.0", AndroidApps.Log());
         Assert.True(VersionChecker.TryGetNewerVersion(out var newest));
         Assert.Equal("999.0", newest);
         Assert.Equal(PatchServer.DownloadUrl, VersionChecker.GetPatcherDownloadURL());
-        UnityEngine.Object.Destroy(host.gameObject);
     }
 
     [Fact]

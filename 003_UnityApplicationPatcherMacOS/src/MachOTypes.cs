@@ -33,7 +33,6 @@ namespace UnityApplicationPatcher.MacOS
 
    internal enum LoadCommandType : uint
    {
-      Segment = 0x1,
       Symtab = 0x2,
       IdDylib = 0xd,
       Segment64 = 0x19,

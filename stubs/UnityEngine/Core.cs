@@ -190,7 +190,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public enum RuntimePlatform { OSXEditor, OSXPlayer, WindowsPlayer, WindowsEditor, LinuxPlayer, LinuxEditor }
@@ -219,8 +218,6 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(message?.ToString());
-        public static void LogWarning(object message) => Write(message?.ToString());
-        public static void LogError(object message) => Write(message?.ToString());
         public static void LogException(Exception exception) => Write(exception.ToString());
     }
 
@@ -236,7 +233,6 @@ namespace UnityEngine
         public static Color green => new Color(0, 1, 0);
         public static Color red => new Color(1, 0, 0);
         public static Color white => new Color(1, 1, 1);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Vector2
@@ -311,9 +307,7 @@ namespace UnityEngine
         public static void Frame()
         {
             SceneManager.LoadPendingScene();
-            float now = (float)s_Clock.Elapsed.TotalSeconds;
-            Time.deltaTime = now - Time.time;
-            Time.time = now;
+            Time.time = (float)s_Clock.Elapsed.TotalSeconds;
             foreach (var gameObject in s_GameObjects.ToList())
                 if (gameObject.activeSelf)
                     foreach (var behaviour in gameObject.m_Components.OfType<MonoBehaviour>().Where(b => b.m_Enabled && !b.m_Destroyed).ToList())

@@ -29,10 +29,7 @@ namespace UnityEngine.UIElements
         public IEventHandler target { get; set; }
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     public class ClickEvent : EventBase<ClickEvent> { }
     public class FocusInEvent : EventBase<FocusInEvent> { }
@@ -69,8 +66,6 @@ namespace UnityEngine.UIElements
     public class IStyle
     {
         public Rotate rotate { get; set; }
-        public DisplayStyle display { get; set; }
-        public StyleColor color { get; set; }
     }
 
     public class VisualElement : IEventHandler
@@ -165,20 +160,10 @@ namespace UnityEngine.UIElements
             public bool isSelectable { get; set; }
         }
 
-        public Label() { }
-        public Label(string text) => this.text = text;
         public SelectionState selection { get; } = new SelectionState();
     }
 
-    public class Button : TextElement
-    {
-        public event Action clicked;
-
-        public Button()
-        {
-            RegisterCallback<ClickEvent>(_ => clicked?.Invoke());
-        }
-    }
+    public class Button : TextElement { }
 
     public class BaseField<T> : VisualElement, INotifyValueChanged<T>
     {
@@ -283,7 +268,6 @@ namespace UnityEngine.UIElements
     public class Scroller : VisualElement
     {
         public float value { get; set; }
-        public float lowValue { get; set; }
         public float highValue { get; set; }
     }
 
@@ -323,7 +307,7 @@ namespace UnityEngine.UIElements
         public static void RegisterGlobalConverter<TSource, TDestination>(TypeConverter<TSource, TDestination> converter) => s_Global.Add(converter);
     }
 
-    public enum BindingMode { TwoWay, ToSource, ToTarget, ToTargetOnce }
+    public enum BindingMode { TwoWay, ToSource, ToTarget }
 
     /// <summary>Binds a property of an element to a member of the resolved data source.</summary>
     public class DataBinding
