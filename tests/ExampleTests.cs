@@ -45,6 +45,20 @@ public class ExampleTests
     }
 
     [Fact]
+    public void AndroidScreenTellsOfANewerVersionAndEnablesActionsByState()
+    {
+        var apk = AndroidApps.Make(AndroidApps.NewDirectory(), "game.apk");
+        var output = Run("AndroidPatcherScene", "click install-button", $"type application-path-text-field {apk}", "type version-code-integer-field 6",
+            "click patch-button", "wait");
+        string Screen(string action) => output.Substring(output.IndexOf(action)).Split("\n> ")[0];
+        Assert.Contains("outdated-version-warning: A newer version of the Unity Application Patcher is available: 999.0\n", output.Split("\n> ")[0]);
+        Assert.Contains("install-button: Install (disabled)", Screen("> click install-button"));
+        Assert.DoesNotContain("Exception caught", output);
+        Assert.Contains("patch-button: Patch (disabled)", Screen("> click patch-button"));
+        Assert.Contains("install-button: Install\n", Screen("> wait"));
+    }
+
+    [Fact]
     public void AndroidScreenQueriesTheVersion()
     {
         var apk = AndroidApps.Make(AndroidApps.NewDirectory(), "game.apk", versionCode: 17);

@@ -46,7 +46,8 @@ namespace UnityEngine
 
         /// <summary>
         /// As the engine's serializer leaves them: serialized fields (public or [SerializeField]) of
-        /// List or [Serializable] class type start as new empty values.
+        /// string type start empty (it keeps no null string), of List or [Serializable] class type as
+        /// new empty values.
         /// </summary>
         internal static void InitializeSerializedFields(object target, int depth = 0)
         {
@@ -56,6 +57,11 @@ namespace UnityEngine
                     if (!(field.IsPublic || field.IsDefined(typeof(SerializeField))) || field.IsInitOnly || field.GetValue(target) != null)
                         continue;
                     var fieldType = field.FieldType;
+                    if (fieldType == typeof(string))
+                    {
+                        field.SetValue(target, string.Empty);
+                        continue;
+                    }
                     bool list = fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>);
                     bool serializable = fieldType.IsClass && fieldType.IsSerializable && fieldType != typeof(string) && !typeof(Object).IsAssignableFrom(fieldType)
                         && !fieldType.IsArray && fieldType.GetConstructor(Type.EmptyTypes) != null;

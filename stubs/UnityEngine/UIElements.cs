@@ -1,8 +1,9 @@
 // Stand-in for the engine's UI Toolkit (UnityEngine.UIElements) and Unity.Properties: the element
 // tree, the controls and events the scripts use, UXML loading (ui:* elements by tag, with name,
-// text, label and <Bindings><ui:DataBinding property=… data-source-path=… binding-mode=…/>), and
-// data bindings that copy the source's values to the elements each frame and a user's changes
-// of a two-way field back to the source.
+// text, label and <Bindings><ui:DataBinding property=… data-source-path=… binding-mode=…
+// source-to-ui-converters=…/>), and data bindings that copy the source's values to the elements
+// each frame (to a nested path such as style.display too, through a converter group when one is
+// named) and a user's changes of a two-way field back to the source.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -66,6 +67,8 @@ namespace UnityEngine.UIElements
     public class IStyle
     {
         public Rotate rotate { get; set; }
+        public DisplayStyle display { get; set; }
+        public StyleColor color { get; set; }
     }
 
     public class VisualElement : IEventHandler
@@ -315,6 +318,8 @@ namespace UnityEngine.UIElements
         public string property;
         public string dataSourcePath;
         public BindingMode bindingMode = BindingMode.ToTarget;
+        /// <summary>The id of a registered ConverterGroup that converts the source's value for the element.</summary>
+        public string sourceToUiConverters;
 
         static MemberInfo Member(Type type, string name) =>
             (MemberInfo)type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -337,14 +342,27 @@ namespace UnityEngine.UIElements
             if (source == null || bindingMode == BindingMode.ToSource)
                 return;
             var from = Member(source.GetType(), dataSourcePath);
-            var to = element.GetType().GetProperty(property);
+            // A nested path such as style.display names a member of an object the element holds.
+            object target = element;
+            var path = property.Split('.');
+            foreach (var part in path.SkipLast(1))
+                target = target?.GetType().GetProperty(part)?.GetValue(target);
+            var to = target?.GetType().GetProperty(path[^1]);
             if (from == null || to == null)
                 return;
-            var value = Convert(Get(from, source), to.PropertyType);
+            var value = Get(from, source);
+            if (value != null && sourceToUiConverters != null && ConverterGroups.s_Groups.TryGetValue(sourceToUiConverters, out var group))
+            {
+                var converterType = typeof(TypeConverter<,>).MakeGenericType(value.GetType(), to.PropertyType);
+                var converter = group.m_Converters.FirstOrDefault(c => c.GetType() == converterType);
+                if (converter != null)
+                    value = converter.DynamicInvoke(value);
+            }
+            value = Convert(value, to.PropertyType);
             if (property == "value")
                 element.GetType().GetMethod("SetValueWithoutNotify").Invoke(element, new[] { value });
             else if (to.CanWrite)
-                to.SetValue(element, value);
+                to.SetValue(target, value);
         }
 
         internal void UpdateSource(VisualElement element, object newValue)
@@ -416,6 +434,7 @@ namespace UnityEngine.UIElements
                         property = (string)bindingXml.Attribute("property"),
                         dataSourcePath = (string)bindingXml.Attribute("data-source-path"),
                         bindingMode = Enum.TryParse<BindingMode>((string)bindingXml.Attribute("binding-mode"), out var mode) ? mode : BindingMode.ToTarget,
+                        sourceToUiConverters = (string)bindingXml.Attribute("source-to-ui-converters"),
                     };
                     element.m_Bindings.Add(binding);
                     // A user's change of the field goes back to the source.
