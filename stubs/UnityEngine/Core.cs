@@ -63,7 +63,7 @@ namespace UnityEngine
                         continue;
                     }
                     bool list = fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>);
-                    bool serializable = fieldType.IsClass && fieldType.IsSerializable && fieldType != typeof(string) && !typeof(Object).IsAssignableFrom(fieldType)
+                    bool serializable = fieldType.IsClass && fieldType.IsSerializable && !typeof(Object).IsAssignableFrom(fieldType)
                         && !fieldType.IsArray && fieldType.GetConstructor(Type.EmptyTypes) != null;
                     if (depth < 7 && (list || serializable))
                     {
