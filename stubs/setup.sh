@@ -7,7 +7,7 @@ cd "$(dirname "$0")/.."
 root=$(pwd)
 sa=$(mkdir -p "${1:-Assets/StreamingAssets}" && cd "${1:-Assets/StreamingAssets}" && pwd)
 
-packages="openjdk-17-jdk-headless zipalign apksigner aapt protobuf-compiler android-framework-res gcc python3"
+packages="openjdk-17-jdk-headless zipalign apksigner aapt protobuf-compiler android-framework-res gcc python3 e2fsprogs"
 if ! dpkg -s $packages >/dev/null 2>&1; then
   export DEBIAN_FRONTEND=noninteractive
   apt-get update -q

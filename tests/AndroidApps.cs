@@ -90,6 +90,23 @@ static class AndroidApps
         return reader.ReadToEnd();
     }
 
+    /// <summary>
+    /// Runs the action while the folder takes no new entries, as one the user may not write to
+    /// (the tests run as root, which file permissions do not stop).
+    /// </summary>
+    public static void WhileReadOnly(string dir, Action action)
+    {
+        Assert.Equal(0, Run("chattr", "+i", dir).ExitCode);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Run("chattr", "-i", dir);
+        }
+    }
+
     /// <summary>Every entry and message of the patcher's log, as text.</summary>
     public static string Log() => string.Join("\n", AAPLogger.GetEntries(true).SelectMany(e => new[] { e.Name.ToString() }.Concat(e.Messages.Select(m => m.ToString()))));
 }

@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.IO.Compression;
+using System.Threading.Tasks;
 using Xunit;
 using static AndroidApps;
 
@@ -71,6 +73,17 @@ public class AndroidPatchTests
 
         Assert.False(result.Success);
         Assert.Contains("New Version Code (5) must be greater than existing Version Code (5).", Log());
+    }
+
+    [Fact]
+    public void ToolRunsFinishWhenAToolWritesMuchToStderr()
+    {
+        string output = null;
+        var run = Task.Run(() => AAPUtilities.RunProcess(Context, "/bin/sh", "-c \"head -c 200000 /dev/zero >&2; echo done\"", "", out output));
+
+        Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal(0, run.Result);
+        Assert.Equal("done\n", output);
     }
 
     [Fact]

@@ -120,6 +120,10 @@ public class MacPatchTests
         Assert.True(Patch(ios).PatchNotFound);
         Assert.Contains("is an iOS/iPadOS application", AndroidApps.Log());
 
+        var locked = Bundle(Player("locked player"));
+        AndroidApps.WhileReadOnly(Path.Combine(locked, "Contents", "Frameworks"), () =>
+            Assert.Equal("Patching failed with a caught exception, see log for more information.", Patch(locked).Message?.FormatString));
+
         var root = Environment.GetEnvironmentVariable("WEB_REQUEST_ROOT");
         Environment.SetEnvironmentVariable("WEB_REQUEST_ROOT", "http://127.0.0.1:1");
         try

@@ -103,6 +103,10 @@ public class WindowsPatchTests
         Assert.Contains("Error occurred while patching UnityPlayer executable", Patch(game).Message.ToString());
         Assert.Contains("mismatching code section size", AndroidApps.Log());
 
+        var locked = List(Write(Path.Combine(AndroidApps.NewDirectory(), "UnityPlayer.dll"), Player("locked dll")));
+        AndroidApps.WhileReadOnly(Path.GetDirectoryName(locked), () =>
+            Assert.Equal("Patching failed with a caught exception, see log for more information.", Patch(locked).Message?.FormatString));
+
         var root = Environment.GetEnvironmentVariable("WEB_REQUEST_ROOT");
         Environment.SetEnvironmentVariable("WEB_REQUEST_ROOT", "http://127.0.0.1:1");
         try

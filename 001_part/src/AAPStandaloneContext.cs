@@ -64,7 +64,7 @@ public class AAPStandaloneContext : AAPContext
     /// </summary>
     public override string ZipToolPath => Resolve("ZipTool/" + (m_IsWindows ? "7z" : "7za"), ExtensionExe);
 
-    public override string ZipAlignPath => Resolve(AndroidSdk + "/" + AndroidSdkBuildTools + "/zipalign");
+    public override string ZipAlignPath => Resolve(AndroidSdk + "/" + AndroidSdkBuildTools + "/zipalign", ExtensionExe);
 
     public override string ApkToolJarPath => Resolve(Android + "/" + ApkTool + ".jar");
 
@@ -82,7 +82,7 @@ public class AAPStandaloneContext : AAPContext
     public override string AndroidDebugBridgePath => Resolve(AndroidSdk + "/" + AndroidSdkPlatformTools + "/adb", ExtensionExe);
 
     /// <summary>
-    /// Unlike the other tools, this path gets no Windows extension added.
+    /// On Windows aapt2 is an executable, like zipalign, adb and protoc.
     /// </summary>
-    public override string Aapt2 { get => Resolve(AndroidSdk + "/" + AndroidSdkBuildTools + "/aapt2"); }
+    public override string Aapt2 { get => Resolve(AndroidSdk + "/" + AndroidSdkBuildTools + "/aapt2", ExtensionExe); }
 }

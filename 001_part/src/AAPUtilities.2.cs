@@ -98,11 +98,13 @@ public class AAPUtilities
 				// that reads stdin sees end-of-input.
 				process.StandardInput.Close();
 
-				// Both streams are read completely before waiting. ReadToEnd returns only once the
-				// child closes its output, so the 5 second wait below mostly covers the gap
-				// between closing the streams and exiting.
+				// Both streams are read completely before waiting, stderr in the background so a
+				// child that fills it before closing stdout cannot block both sides. ReadToEnd
+				// returns only once the child closes its output, so the 5 second wait below mostly
+				// covers the gap between closing the streams and exiting.
+				var stderrTask = process.StandardError.ReadToEndAsync();
 				var stdout = process.StandardOutput.ReadToEnd();
-				var stderr = process.StandardError.ReadToEnd();
+				var stderr = stderrTask.Result;
 
 				var waitTime = 5000;  // 5 seconds
 				if (!process.WaitForExit(waitTime))

@@ -131,7 +131,7 @@ public class AAPMain
         void Progress(float progress, string formatMessage, params string[] formatArguments)
         {
             AAPLogger.CreateNewEntry(new LogString(formatMessage, formatArguments.Length == 0 ? null : formatArguments.ToList()), true);
-            onProgress?.Invoke(formatMessage, progress);
+            onProgress?.Invoke(string.Format(formatMessage, formatArguments), progress);
         }
         
         // Each run starts a fresh log, so the log only ever shows the current patch.
@@ -236,7 +236,7 @@ public class AAPMain
         void Progress(float progress, string formatMessage, params string[] formatArguments)
         {
             AAPLogger.CreateNewEntry(new LogString(formatMessage, formatArguments.Length == 0 ? null : formatArguments.ToList()), true);
-            onProgress?.Invoke(formatMessage, progress);
+            onProgress?.Invoke(string.Format(formatMessage, formatArguments), progress);
         }
         
         AAPLogger.Clear();

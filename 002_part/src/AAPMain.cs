@@ -114,7 +114,7 @@ public class AAPMain
         void Progress(float progress, string formatMessage, params string[] formatArguments)
         {
             AAPLogger.CreateNewEntry(new LogString(formatMessage, formatArguments.Length == 0 ? null : formatArguments.ToList(), null));
-            onProgress?.Invoke(formatMessage, progress);
+            onProgress?.Invoke(string.Format(formatMessage, formatArguments), progress);
         }
 
         AAPLogger.Clear();
@@ -126,7 +126,7 @@ public class AAPMain
         var alignedOutputApkPath = Path.ChangeExtension(apkPath, "patched.apk");
         var failResult = PatchResult.CreateError("Patching failed, see log for more information.");
         List<string> modifiedFiles = new List<string>();
-        bool patchVersionCode = input.VersionCode != 0;
+        bool patchVersionCode = input.VersionCode > 0;
         // Leftovers from an earlier run would otherwise be packed or trip the tools.
         ResetDirectory(unpackPath);
         DeleteFile(outputApkPath);
@@ -215,7 +215,7 @@ public class AAPMain
         void Progress(float progress, string formatMessage, params string[] formatArguments)
         {
             AAPLogger.CreateNewEntry(new LogString(formatMessage, formatArguments.Length == 0 ? null : formatArguments.ToList(), null));
-            onProgress?.Invoke(formatMessage, progress);
+            onProgress?.Invoke(string.Format(formatMessage, formatArguments), progress);
         }
         AAPLogger.Clear();
 

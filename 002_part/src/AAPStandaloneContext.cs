@@ -45,7 +45,7 @@ public class AAPStandaloneContext : AAPContext
     public override string JavaPath => Path.Combine(JavaHomeDirectory, "bin", "java");
     public override string JarPath => Path.Combine(JavaHomeDirectory, "bin", "jar");
     public override string AndroidDebugKeyStorePath => Resolve($"{Android}/debug.keystore");
-    public override string ZipAlignPath => Resolve($"{AndroidSdk}/{AndroidSdkBuildTools}/zipalign");
+    public override string ZipAlignPath => Resolve($"{AndroidSdk}/{AndroidSdkBuildTools}/zipalign", ExtensionExe);
     public override string ApkSignerPath => Resolve($"{AndroidSdk}/{AndroidSdkBuildTools}/apksigner", ExtensionBat);
     public override string SignflingerCliJarPath => Resolve($"{Android}/signflinger-cli.jar");
     public override string ZipflingerCliJarPath => Resolve($"{Android}/zipflinger-cli.jar");
@@ -53,7 +53,7 @@ public class AAPStandaloneContext : AAPContext
     public override string ProtocConfigDirectory => Resolve($"{Android}/{Protoc}/config");
     public override string BundleToolJarPath => Resolve($"{Android}/{BundleTool}.jar");
     public override string AndroidDebugBridgePath => Resolve($"{AndroidSdk}/{AndroidSdkPlatformTools}/adb", ExtensionExe);
-    public override string Aapt2 => Resolve($"{AndroidSdk}/{AndroidSdkBuildTools}/aapt2");
+    public override string Aapt2 => Resolve($"{AndroidSdk}/{AndroidSdkBuildTools}/aapt2", ExtensionExe);
 
     readonly string m_StreamingAssetsDirectory;
     readonly bool m_IsWindows;

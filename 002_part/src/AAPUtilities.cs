@@ -112,11 +112,11 @@ public class AAPUtilities
                     // waiting for console input.
                     p.StandardInput.Close();
 
-                    // Stdout is read fully before stderr. A child that fills the stderr pipe while
-                    // stdout is still open can block both sides before the timeout below is
-                    // reached.
+                    // Stderr is drained in the background while stdout is read, so a child that
+                    // fills the stderr pipe before closing stdout cannot block both sides.
+                    var stderrTask = p.StandardError.ReadToEndAsync();
                     var stdout = p.StandardOutput.ReadToEnd();
-                    var stderr = p.StandardError.ReadToEnd();
+                    var stderr = stderrTask.Result;
 
                     // The timeout only starts after both streams hit end-of-file, so it bounds the
                     // wait for exit, not the total run time.
@@ -181,10 +181,10 @@ public class AAPUtilities
 
         // Make sure the PATH variable also includes JAVA_HOME/bin.
         var PATH = System.Environment.GetEnvironmentVariable("PATH");
-        // A ':' separator is appended to PATH regardless of platform, after the inherited PATH.
+        // The platform's list separator is appended to PATH, after the inherited PATH.
         // Entries in RunInfo.EnvironmentVariables are applied later and can override PATH and
         // JAVA_HOME.
-        psi.EnvironmentVariables["PATH"] = PATH + ":" + context.JavaHomeDirectory + "/bin";
+        psi.EnvironmentVariables["PATH"] = PATH + Path.PathSeparator + context.JavaHomeDirectory + "/bin";
         psi.EnvironmentVariables["JAVA_HOME"] = context.JavaHomeDirectory;
 
         return psi;

@@ -4,7 +4,7 @@ using System;
 public class PatchInput
 {
     /// <summary>
-    /// Zero means keep the package's existing version code.
+    /// Zero or a negative value means keep the package's existing version code.
     /// </summary>
     public int VersionCode;
     public string VersionName;

@@ -60,11 +60,12 @@ public class APTUIHandler : PatcherUIHandlerBase
 
         m_ApplicationPathTextField?.RegisterValueChangedCallback(evt =>
         {
-            // Only a change raised by the text field itself resets the queried code, hiding stale
-            // version info for a different package.
+            // Only a change raised by the text field itself resets the queried code and name,
+            // hiding stale version info for a different package.
             if (evt.target is TextField)
             {
                 m_AndroidBindingData.queriedVersionCode = 0;
+                m_AndroidBindingData.queriedVersionName = string.Empty;
                 // Clear any fields that were flagged as missing when a value becomes present.
                 PatchHelpers.RemoveRequiredFieldDecoration(k_RequiredFieldClassName, m_ApplicationPathTextField);
             }
@@ -298,11 +299,10 @@ public class APTUIHandler : PatcherUIHandlerBase
             if (AAPUtilities.GetVersionInfo(GetActiveContext(),
                     m_AndroidBindingData.applicationPath,
                     out int qVersionCode,
-                    out string _))
+                    out string qVersionName))
             {
-                // Only the code is stored; the queried name is discarded, so the name line shows
-                // whatever value it held before.
                 m_AndroidBindingData.queriedVersionCode = qVersionCode;
+                m_AndroidBindingData.queriedVersionName = qVersionName;
             }
         }
         finally

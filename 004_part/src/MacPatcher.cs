@@ -292,6 +292,7 @@ public class MacPatcher
         catch (Exception e)
         {
             AAPLogger.CreateExceptionEntry(e);
+            result.SetError("Patching failed with a caught exception, see log for more information.");
             yield break;
         }
 

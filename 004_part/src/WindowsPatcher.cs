@@ -202,6 +202,7 @@ public class WindowsPatcher
             catch(Exception exception)
             {
                 AAPLogger.CreateExceptionEntry(exception);
+                result.SetError("Patching failed with a caught exception, see log for more information.");
                 yield break;
             }
 
@@ -282,6 +283,7 @@ public class WindowsPatcher
             catch(Exception exception)
             {
                 AAPLogger.CreateExceptionEntry(exception);
+                result.SetError("Patching failed with a caught exception, see log for more information.");
                 yield break;
             }
 
@@ -293,7 +295,7 @@ public class WindowsPatcher
         if (patchApplied)
         {
             // The result reports the library path when one was set and the folder path otherwise.
-            result.SetSuccess(input.UnityPlayerLibraryPath ?? input.ApplicationPath, null, !patchApplied);
+            result.SetSuccess(string.IsNullOrEmpty(input.UnityPlayerLibraryPath) ? input.ApplicationPath : input.UnityPlayerLibraryPath, null, !patchApplied);
         }
         else
         {
