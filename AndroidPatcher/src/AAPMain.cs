@@ -142,17 +142,17 @@ public class AAPMain
             AAPLogger.LogAsync("No libunity.so found in '{0}', aborting...", unpackPath);
             return failResult;
         }
-        bool wasPathed = false;
+        bool wasPatched = false;
         foreach (var unityLibrary in unityLibraries)
         {
             Progress(0.3f, "Patching '{0}'", GetPathForLog(unpackPath, unityLibrary));
             // Every library is recorded as modified even if only some needed patching, so all are
             // repacked.
-            wasPathed |= PatchSharedLibrary(unityLibrary);
+            wasPatched |= PatchSharedLibrary(unityLibrary);
             modifiedFiles.Add(unityLibrary);
         }
         // If no library changed, nothing else is touched and no output is produced.
-        if (!wasPathed)
+        if (!wasPatched)
             return PatchResult.CreatePatchNotNeeded();
         const string BootConfigRelativePath = "assets/bin/Data/boot.config";
         string bootConfigPath = Path.Combine(unpackPath, BootConfigRelativePath);
@@ -237,13 +237,13 @@ public class AAPMain
             AAPLogger.LogAsync("No libunity.so found in '{0}', aborting...", unpackPath);
             return failResult;
         }
-        bool wasPathed = false;
+        bool wasPatched = false;
         foreach (var unityLibrary in unityLibraries)
         {
             Progress(0.3f, "Patching '{0}'", unityLibrary);
-            wasPathed |= PatchSharedLibrary(unityLibrary);
+            wasPatched |= PatchSharedLibrary(unityLibrary);
         }
-        if (!wasPathed)
+        if (!wasPatched)
             return PatchResult.CreatePatchNotNeeded();
         string manifestPath = Path.Combine(unpackPath, "base/manifest/AndroidManifest.xml");
         Progress(0.3f, "Patching '{0}'", manifestPath);

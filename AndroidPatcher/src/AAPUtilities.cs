@@ -93,9 +93,9 @@ public class AAPUtilities
                 AAPLogger.LogAsync($"{info.Executable} {info.Arguments}");
             }
 
-            var processStartInfo = CreateProcesStartInfo(context, info.Executable, info.Arguments, info.WorkingDirectory);
+            var processStartInfo = CreateProcessStartInfo(context, info.Executable, info.Arguments, info.WorkingDirectory);
 
-            // Caller-supplied variables are applied after CreateProcesStartInfo, so they take
+            // Caller-supplied variables are applied after CreateProcessStartInfo, so they take
             // precedence over PATH and JAVA_HOME.
             foreach (var entry in info.EnvironmentVariables)
             {
@@ -161,7 +161,7 @@ public class AAPUtilities
     /// <param name="args">The arguments to pass.</param>
     /// <param name="workingDirectory">The working directory.</param>
     /// <returns>The process start information that will be used to start a process via Process.Start .</returns>
-    internal static ProcessStartInfo CreateProcesStartInfo(AAPContext context, string executable, string args, string workingDirectory)
+    internal static ProcessStartInfo CreateProcessStartInfo(AAPContext context, string executable, string args, string workingDirectory)
     {
         var psi = new ProcessStartInfo {
             FileName = executable,
@@ -221,8 +221,8 @@ public class AAPUtilities
         // Entries are joined with spaces and not quoted, so a relative path that contains a space
         // splits into separate arguments.
         var relativePathsString = string.Join(" ", relativePaths);
-        var result = RunProcess(context, context.JarPath, $"-x -f \"{path}\" {relativePathsString}", workingDirectory, out string output2);
-        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), output2);
+        var result = RunProcess(context, context.JarPath, $"-x -f \"{path}\" {relativePathsString}", workingDirectory, out string runOutput);
+        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), runOutput);
         return result == 0;
     }
 
@@ -241,8 +241,8 @@ public class AAPUtilities
         // properly, even when the working directory is change via RunProcess.
         path = Path.GetFullPath(path);
 
-        var result = RunProcess(context, context.JarPath, $"xf \"{path}\"", output, out string output2);
-        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), output2);
+        var result = RunProcess(context, context.JarPath, $"xf \"{path}\"", output, out string runOutput);
+        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), runOutput);
         return result == 0;
     }
 
@@ -491,8 +491,8 @@ public class AAPUtilities
         // -p aligns uncompressed shared libraries to page boundaries, and 4 is the byte alignment
         // for other uncompressed entries. This must run before signing, because changing the file
         // afterwards invalidates v2 signatures.
-        var result = RunProcess(context, context.ZipAlignPath, $"-p -v 4 \"{oldPath}\" \"{newPath}\"", string.Empty, out string output2);
-        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), output2);
+        var result = RunProcess(context, context.ZipAlignPath, $"-p -v 4 \"{oldPath}\" \"{newPath}\"", string.Empty, out string runOutput);
+        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), runOutput);
         return result == 0;
     }
 
@@ -594,8 +594,8 @@ public class AAPUtilities
             }
             AAPLogger.LogAsync(runInfo.Executable + " " + logArgs);
 
-            exitCode = RunProcess(context, runInfo, out string output2);
-            AAPLogger.LogAsync("ExitCode:{0}\n{1}", exitCode.ToString(), output2);
+            exitCode = RunProcess(context, runInfo, out string runOutput);
+            AAPLogger.LogAsync("ExitCode:{0}\n{1}", exitCode.ToString(), runOutput);
         }
         finally
         {
@@ -761,16 +761,16 @@ public class AAPUtilities
     /// </summary>
     /// <param name="context">AAPContext object.</param>
     /// <param name="path">Path to an .apk to install.</param>
-    /// <param name="signingformation">Signing information.</param>
-    public static void Install(AAPContext context, string path, SigningInformation signingformation)
+    /// <param name="signingInformation">Signing information.</param>
+    public static void Install(AAPContext context, string path, SigningInformation signingInformation)
     {
         try
         {
             AAPLogger.CreateDefaultEntry("Installing '{0}'", path);
 
-            if (string.IsNullOrEmpty(signingformation.keyStore))
+            if (string.IsNullOrEmpty(signingInformation.keyStore))
             {
-                signingformation = SigningInformation.GetDebugSignInformation(context);
+                signingInformation = SigningInformation.GetDebugSignInformation(context);
             }
 
             var extension = Path.GetExtension(path);
@@ -780,7 +780,7 @@ public class AAPUtilities
             }
             else if (extension.Equals(".aab", StringComparison.OrdinalIgnoreCase))
             {
-                InstallAab(context, path, signingformation);
+                InstallAab(context, path, signingInformation);
             }
             else
             {
@@ -986,13 +986,13 @@ public class AAPUtilities
 
     private static bool GetVersionInfoApk(AAPContext context, string path, out int versionCode, out string versionName)
     {
-        var result = RunProcess(context, context.Aapt2, $"dump badging \"{path}\"", string.Empty, out string output2);
-        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), output2);
+        var result = RunProcess(context, context.Aapt2, $"dump badging \"{path}\"", string.Empty, out string runOutput);
+        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), runOutput);
         if (result == 0)
         {
             // The code must come before the name in the badging output, and an empty versionName
             // makes the match fail.
-            var match = new Regex(".*versionCode='(?<versionCode>\\d+)'.*versionName='(?<versionName>[^']+)'").Match(output2);
+            var match = new Regex(".*versionCode='(?<versionCode>\\d+)'.*versionName='(?<versionName>[^']+)'").Match(runOutput);
 
             if (match.Success)
             {
@@ -1021,13 +1021,13 @@ public class AAPUtilities
             return false;
         }
 
-        var result = RunProcess(context, context.Aapt2, $"dump badging \"{path}\"", string.Empty, out string output2);
-        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), output2);
+        var result = RunProcess(context, context.Aapt2, $"dump badging \"{path}\"", string.Empty, out string runOutput);
+        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), runOutput);
 
         if (result == 0)
         {
             // Takes the first sdkVersion:'n' match, which is the minSdk line in badging output.
-            var match = new Regex(".*sdkVersion:'(?<minSdkVersion>\\d+)'").Match(output2);
+            var match = new Regex(".*sdkVersion:'(?<minSdkVersion>\\d+)'").Match(runOutput);
 
             if (match.Success)
             {
@@ -1046,13 +1046,13 @@ public class AAPUtilities
         versionCode = -1;
         versionName = string.Empty;
 
-        var result = RunProcess(context, context.JavaPath, string.Join(" ", arguments) + " --xpath=/manifest/@android:versionCode", string.Empty, out string output2);
-        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), output2);
+        var result = RunProcess(context, context.JavaPath, string.Join(" ", arguments) + " --xpath=/manifest/@android:versionCode", string.Empty, out string runOutput);
+        AAPLogger.LogAsync("ExitCode:{0}\n{1}", result.ToString(), runOutput);
         if (result == 0)
         {
-            output2 = output2.Trim();
+            runOutput = runOutput.Trim();
             // Throws if bundletool's output is not a plain integer.
-            versionCode = int.Parse(output2);
+            versionCode = int.Parse(runOutput);
         }
         else
         {

@@ -87,7 +87,7 @@ public class AAPUtilities
 			AAPLogger.LogAsync(runInfo.Executable + " " + runInfo.Arguments);
 		}
 
-		var startInfo = CreateProcesStartInfo(context, runInfo.Executable, runInfo.Arguments, runInfo.WorkingDirectory);
+		var startInfo = CreateProcessStartInfo(context, runInfo.Executable, runInfo.Arguments, runInfo.WorkingDirectory);
 
 		using (var process = new Process { StartInfo = startInfo })
 		{
@@ -138,7 +138,7 @@ public class AAPUtilities
 	#endregion
 
 	#region Helpers
-	internal static ProcessStartInfo CreateProcesStartInfo(AAPContext context, string executable, string args, string workingDirectory)
+	internal static ProcessStartInfo CreateProcessStartInfo(AAPContext context, string executable, string args, string workingDirectory)
 	{
 		ProcessStartInfo startInfo = new ProcessStartInfo
 		{
@@ -630,8 +630,8 @@ public class AAPUtilities
 	/// </summary>
 	/// <param name="path">Path to an .apk or .aab to install. An APK is installed with
 	/// <code>adb -s device install path/to.apk</code>.</param>
-	/// <param name="signingformation">Signing information that uses a keystore reference and required passwords.</param>
-	public static void Install(AAPContext context, string path, SigningInformation signingformation)
+	/// <param name="signingInformation">Signing information that uses a keystore reference and required passwords.</param>
+	public static void Install(AAPContext context, string path, SigningInformation signingInformation)
 	{
 		try
 		{
@@ -639,9 +639,9 @@ public class AAPUtilities
 
 			// With no keystore, the debug keystore is used. This only matters for .aab, because
 			// .apk install does not sign.
-			if (string.IsNullOrEmpty(signingformation.keyStore))
+			if (string.IsNullOrEmpty(signingInformation.keyStore))
 			{
-				signingformation = SigningInformation.GetDebugSignInformation(context);
+				signingInformation = SigningInformation.GetDebugSignInformation(context);
 			}
 
 			var ext = Path.GetExtension(path);
@@ -651,7 +651,7 @@ public class AAPUtilities
 			}
 			else if (ext.Equals(".aab", StringComparison.InvariantCultureIgnoreCase))
 			{
-				InstallAab(context, path, signingformation);
+				InstallAab(context, path, signingInformation);
 			}
 			else
 			{

@@ -148,14 +148,14 @@ public class MacPatcher
         bool requiresManualSigning = false;
         if (!isDedicatedServerApp && !string.IsNullOrEmpty(bundlePath))
         {
-            var error = MachOHelper.GetSigningInfo(bundlePath, out var codeSigned, out var requiresManualSigning2);
+            var error = MachOHelper.GetSigningInfo(bundlePath, out var codeSigned, out var loadsModifiedLibraries);
             if (error != SigningError.Ok)
             {
                 Error(result, "Error occurred while parsing the app code signature");
                 AAPLogger.LogAsync(error.FormatMessage, error.FormatArguments);
                 yield break;
             }
-            requiresManualSigning = codeSigned && !requiresManualSigning2;
+            requiresManualSigning = codeSigned && !loadsModifiedLibraries;
         }
 
         // Determine the selected architecture
@@ -367,11 +367,11 @@ public class MacPatcher
             return false;
         }
 
-        string dylibNewPath = MachOHelper.GetIdDylibPath(dylibPath);
+        string idDylibPath = MachOHelper.GetIdDylibPath(dylibPath);
         string bundleCandidate = Path.GetDirectoryName(dylibPath);
 
-        bool isBundleDylibPath = dylibNewPath == kServerIdDylibPath;
-        bool isServerDylibPath = false;
+        bool isServerDylibPath = idDylibPath == kServerIdDylibPath;
+        bool isBundleDylibPath = false;
 
         var parentDirectory = Path.GetDirectoryName(dylibPath);
         var parentOfParentDirectory = parentDirectory == null? null : Path.GetDirectoryName(parentDirectory);
@@ -380,7 +380,7 @@ public class MacPatcher
             string lastPathComponent = Path.GetFileName(parentDirectory);
             string parentOfParentLastPathComponent = Path.GetFileName(parentOfParentDirectory);
 
-            if (dylibNewPath == kAppBundleIdDylibPath)
+            if (idDylibPath == kAppBundleIdDylibPath)
             {
                 // If the UnityPlayer.dylib point to the application bundle
                 // .../<some>.app/Contents/Frameworks/UnityPlayer.dylib
@@ -389,7 +389,7 @@ public class MacPatcher
                 if (String.Equals(lastPathComponent, "Frameworks", StringComparison.OrdinalIgnoreCase) &&
                     String.Equals(parentOfParentLastPathComponent, "Contents", StringComparison.OrdinalIgnoreCase))
                 {
-                    isServerDylibPath = true;
+                    isBundleDylibPath = true;
                     bundleCandidate = Path.GetDirectoryName(parentOfParentDirectory);
                 }
             }
@@ -402,7 +402,7 @@ public class MacPatcher
                 // .../<some>.app/Contents/MacOS/<name>
                 //                  ~~~~~~~~~~~^^^^^
 
-                isServerDylibPath = true;
+                isBundleDylibPath = true;
                 isSingleExecutable = true;
                 bundleCandidate = Path.GetDirectoryName(parentOfParentDirectory);
 
@@ -411,7 +411,7 @@ public class MacPatcher
                 if (bundleExecutable == null)
                 {
                     // No executable is defined, this is not an application bundle
-                    isServerDylibPath = false;
+                    isBundleDylibPath = false;
                 }
                 else if (!string.Equals(bundleExecutable, dylibPath, StringComparison.Ordinal))
                 {
@@ -420,19 +420,19 @@ public class MacPatcher
             }
         }
 
-        if (!isServerDylibPath && allowStandaloneLibrary)
+        if (!isBundleDylibPath && allowStandaloneLibrary)
         {
             isSingleExecutable = !String.Equals(Path.GetExtension(dylibPath), ".dylib", StringComparison.OrdinalIgnoreCase);
         }
 
-        if (!(isBundleDylibPath || isServerDylibPath || allowStandaloneLibrary))
+        if (!(isServerDylibPath || isBundleDylibPath || allowStandaloneLibrary))
         {
             Error(result, "{0} is an unrecognized {1} and patching is not supported.", dylibPath, kUnityPlayerFilename);
             return false;
         }
 
-        bundlePath = isServerDylibPath || isBundleDylibPath? bundleCandidate : string.Empty;
-        isDedicatedServerApp = isBundleDylibPath;
+        bundlePath = isBundleDylibPath || isServerDylibPath? bundleCandidate : string.Empty;
+        isDedicatedServerApp = isServerDylibPath;
         return true;
     }
 

@@ -12,8 +12,8 @@ internal static class VersionChecker
     private static bool requestedFromServer = false;
     private static bool webRequestFailed = false;
     private static string webRequestError = string.Empty;
-    private static System.Version availableVersionCode = null;
-    private static System.Version currentVersionCode = null;
+    private static System.Version availableVersion = null;
+    private static System.Version currentVersion = null;
 
     public const string kUnityVersionUrl = "https://security-patches.vendor.example/patch-feed/version.txt";
     private static string m_PatcherDownloadUrl;
@@ -72,14 +72,14 @@ internal static class VersionChecker
                 bool success;
                 // A failed parse leaves the version null, which makes TryGetNewerVersion report no
                 // newer version.
-                success = System.Version.TryParse(Application.version, out currentVersionCode);
+                success = System.Version.TryParse(Application.version, out currentVersion);
                 if (!success)
                 {
                     webRequestFailed = true;
                     webRequestError = "Failed to parse version number to compare to server response.";
                 }
 
-                success = System.Version.TryParse(fileLines[0], out availableVersionCode);
+                success = System.Version.TryParse(fileLines[0], out availableVersion);
                 if (!success)
                 {
                     webRequestFailed = true;
@@ -100,15 +100,15 @@ internal static class VersionChecker
     public static bool TryGetNewerVersion(out string newestVersion)
     {
         // Any failure or missing version means no newer version is reported.
-        if (webRequestFailed || availableVersionCode == null || currentVersionCode == null)
+        if (webRequestFailed || availableVersion == null || currentVersion == null)
         {
             newestVersion = null;
             return false;
         }
 
-        if (currentVersionCode < availableVersionCode)
+        if (currentVersion < availableVersion)
         {
-            newestVersion = availableVersionCode.ToString();
+            newestVersion = availableVersion.ToString();
             return true;
         }
 

@@ -143,15 +143,15 @@ public class WindowsPatcher
         // Both lists download in parallel, and progress moves from 0.10 to 0.20 by the average of
         // the two.
         using (UnityWebRequest webRequest = UnityWebRequest.Get(unPatchedListUrl))
-        using (UnityWebRequest webRequest2 = UnityWebRequest.Get(patchedListUrl))
+        using (UnityWebRequest webRequestPatchedList = UnityWebRequest.Get(patchedListUrl))
         {
             // Request and wait for the desired page
             var op = webRequest.SendWebRequest();
-            var op2 = webRequest2.SendWebRequest();
-            while (!op.isDone || !op2.isDone)
+            var opPatchedList = webRequestPatchedList.SendWebRequest();
+            while (!op.isDone || !opPatchedList.isDone)
             {
                 //progress calculation
-                onProgress?.Invoke(Mathf.Lerp(0.10f, 0.20f, (op.progress + op2.progress) * 0.5f));
+                onProgress?.Invoke(Mathf.Lerp(0.10f, 0.20f, (op.progress + opPatchedList.progress) * 0.5f));
                 yield return null;
             }
 
@@ -161,14 +161,14 @@ public class WindowsPatcher
                 yield break;
             }
 
-            if (webRequest2.result != UnityWebRequest.Result.Success)
+            if (webRequestPatchedList.result != UnityWebRequest.Result.Success)
             {
-                Error(result, "WebRequest was not successful (Url: '{0}'). Please check your internet connection and try again. Error: {1}", patchedListUrl, webRequest2.error);
+                Error(result, "WebRequest was not successful (Url: '{0}'). Please check your internet connection and try again. Error: {1}", patchedListUrl, webRequestPatchedList.error);
                 yield break;
             }
 
             unPatchedListFile = webRequest.downloadHandler.text;
-            patchedListFile = webRequest2.downloadHandler.text;
+            patchedListFile = webRequestPatchedList.downloadHandler.text;
         }
 
         bool patchApplied = false;
@@ -323,10 +323,10 @@ public class WindowsPatcher
         if (PathContainsInvalidChars(applicationFolder)) return;
         // A UnityPlayer.dll directly in the folder wins, and the architecture folders are then not
         // searched.
-        string dataFolderPath = Path.Combine(applicationFolder, "UnityPlayer.dll");
-        if (File.Exists(dataFolderPath))
+        string unityPlayerFilePath = Path.Combine(applicationFolder, "UnityPlayer.dll");
+        if (File.Exists(unityPlayerFilePath))
         {
-            unityPlayerFiles.Add(dataFolderPath);
+            unityPlayerFiles.Add(unityPlayerFilePath);
         }
         else if (Directory.Exists(applicationFolder))
         {

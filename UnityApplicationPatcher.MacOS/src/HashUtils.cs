@@ -96,9 +96,9 @@ namespace UnityApplicationPatcher.MacOS
 
       private static byte[] HashFileImplementation(NPath file, HashType hashType)
       {
-         using (var stream1 = new FileStream(file.ToString(), FileMode.Open, FileAccess.Read, FileShare.Read))
+         using (var stream = new FileStream(file.ToString(), FileMode.Open, FileAccess.Read, FileShare.Read))
          {
-            return HashFile(stream1, hashType);
+            return HashFile(stream, hashType);
          }
       }
 
@@ -185,9 +185,9 @@ namespace UnityApplicationPatcher.MacOS
          // Both digests are computed in one pass over the file instead of reading it twice.
          entry = new CacheEntry();
 
-         using (var stream1 = new FileStream(file.ToString(), FileMode.Open, FileAccess.Read, FileShare.Read))
+         using (var stream = new FileStream(file.ToString(), FileMode.Open, FileAccess.Read, FileShare.Read))
          {
-            HashFile(stream1, out sha1Hash, out sha256Hash);
+            HashFile(stream, out sha1Hash, out sha256Hash);
          }
 
          entry.sha1 = WriteHashString(sha1Hash);
