@@ -134,7 +134,7 @@ public class AAPMain
         intermediateItems.Add(unpackPath);
         Progress(0.25f, "Unzipping '{0}'", "libunity.so");
         // Only the library for each known architecture is extracted, not the whole package.
-        if (!UnzipSpecifiedFiles(context, apkPath, unpackPath, Array.ConvertAll(Architectures, new Converter<string, string>(a => $"lib/{a}/libunity.so"))))
+        if (!UnzipSpecifiedFiles(context, apkPath, unpackPath, Array.ConvertAll(Architectures, a => $"lib/{a}/libunity.so")))
             return failResult;
         string[] unityLibraries = Directory.GetFiles(unpackPath, "libunity.so", SearchOption.AllDirectories);
         if (unityLibraries.Length == 0)

@@ -81,7 +81,7 @@ public class AAPUtilities
     /// <returns>The return code.</returns>
     public static int RunProcess(AAPContext context, RunInfo info, out string output)
     {
-        using (var timeCaptureLog = new TimeCaptureLog())
+        using (new TimeCaptureLog())
         {
             if (info.Logging)
             {
@@ -120,7 +120,7 @@ public class AAPUtilities
 
                     // The timeout only starts after both streams hit end-of-file, so it bounds the
                     // wait for exit, not the total run time.
-                    var TimeoutMs = 5000;
+                    const int TimeoutMs = 5000;
                     if (!p.WaitForExit(TimeoutMs))
                     {
                         var psi = p.StartInfo;
@@ -180,11 +180,10 @@ public class AAPUtilities
         }
 
         // Make sure the PATH variable also includes JAVA_HOME/bin.
-        var PATH = System.Environment.GetEnvironmentVariable("PATH");
         // The platform's list separator is appended to PATH, after the inherited PATH.
         // Entries in RunInfo.EnvironmentVariables are applied later and can override PATH and
         // JAVA_HOME.
-        psi.EnvironmentVariables["PATH"] = PATH + Path.PathSeparator + context.JavaHomeDirectory + "/bin";
+        psi.EnvironmentVariables["PATH"] = Environment.GetEnvironmentVariable("PATH") + Path.PathSeparator + context.JavaHomeDirectory + "/bin";
         psi.EnvironmentVariables["JAVA_HOME"] = context.JavaHomeDirectory;
 
         return psi;
@@ -255,16 +254,11 @@ public class AAPUtilities
         args.AddRange(files);
 
         var runInfo = new RunInfo(context.JavaPath, string.Join(" ", args)) { WorkingDirectory = workingDirectory, Logging = true };
-        var exitCode = RunProcess(context, runInfo, out result);
-
-        return exitCode;
+        return RunProcess(context, runInfo, out result);
     }
 
     internal static bool DuplicateOriginalApkWithReplacements(AAPContext context, string srcApkPath, string dstApkPath, string workingDirectory, IReadOnlyList<string> filesToReplace)
     {
-        int exitCode;
-        string output;
-
         // The destination is overwritten even when there is nothing to replace, so the call always
         // yields a plain copy in that case.
         File.Copy(srcApkPath, dstApkPath, true);
@@ -276,7 +270,7 @@ public class AAPUtilities
             // properly, even when the working directory is change via RunProcess.
             dstApkPath = Path.GetFullPath(dstApkPath);
 
-            exitCode = UpdateArchiveWithFiles(context, dstApkPath, workingDirectory, filesToReplace, out output);
+            var exitCode = UpdateArchiveWithFiles(context, dstApkPath, workingDirectory, filesToReplace, out string output);
             AAPLogger.LogAsync("ExitCode:{0}\n{1}", exitCode.ToString(), output);
 
             return exitCode == 0;
@@ -530,7 +524,7 @@ public class AAPUtilities
 
             // Do not Log: expand the arguments
             var args = new List<string>();
-            args.Add($"sign");
+            args.Add("sign");
             args.Add($"--ks \"{info.keyStore}\"");
 
             var originalKeyStorePassword = string.Empty;
@@ -832,7 +826,7 @@ public class AAPUtilities
 
     public static int BuildBundleApks(AAPContext context, string bundlePath, string apksPath, SigningInformation info, out string output)
     {
-        var arguments = new List<string>(new string[] { $"-jar \"{context.BundleToolJarPath}\"", $"build-apks", $"--bundle=\"{bundlePath}\"", $"--output=\"{apksPath}\"" });
+        var arguments = new List<string>(new string[] { $"-jar \"{context.BundleToolJarPath}\"", "build-apks", $"--bundle=\"{bundlePath}\"", $"--output=\"{apksPath}\"" });
         if (!string.IsNullOrEmpty(info.keyStore))
         {
             arguments.Add($"--ks=\"{info.keyStore}\"");
@@ -864,7 +858,7 @@ public class AAPUtilities
         }
 
         // --local-testing makes bundletool produce APKs suited for local install of this bundle.
-        arguments.Add($"--local-testing");
+        arguments.Add("--local-testing");
 
         // Do not Log: expand the arguments
         var runInfo = new RunInfo(context.JavaPath, string.Join(" ", arguments)) { Logging = false };
@@ -886,7 +880,7 @@ public class AAPUtilities
 
     public static int InstallBundleApks(AAPContext context, string apksPath, string device, out string output)
     {
-        var arguments = new List<string>(new string[] { $"-jar \"{context.BundleToolJarPath}\"", $"install-apks", $"--apks=\"{apksPath}\"", $"--device-id=\"{device}\"", $"--adb=\"{context.AndroidDebugBridgePath}\"" });
+        var arguments = new List<string>(new string[] { $"-jar \"{context.BundleToolJarPath}\"", "install-apks", $"--apks=\"{apksPath}\"", $"--device-id=\"{device}\"", $"--adb=\"{context.AndroidDebugBridgePath}\"" });
 
         return RunProcess(context, context.JavaPath, string.Join(" ", arguments), string.Empty, out output);
     }
@@ -1041,7 +1035,7 @@ public class AAPUtilities
 
     private static bool GetVersionInfoAab(AAPContext context, string path, out int versionCode, out string versionName)
     {
-        var arguments = new List<string>(new string[] { $"-jar \"{context.BundleToolJarPath}\"", $"dump", $"manifest", $"--bundle=\"{path}\""});
+        var arguments = new List<string>(new string[] { $"-jar \"{context.BundleToolJarPath}\"", "dump", "manifest", $"--bundle=\"{path}\""});
 
         versionCode = -1;
         versionName = string.Empty;
@@ -1125,7 +1119,7 @@ public class AAPUtilities
             // Decode UTF-16
             var bytes = new byte[strLen * 2];
             Array.Copy(data, strOffset, bytes, 0, bytes.Length);
-            strings[i] = System.Text.Encoding.Unicode.GetString(bytes);
+            strings[i] = Encoding.Unicode.GetString(bytes);
         }
 
         // Move to next chunk (XML_START_ELEMENT chunks)

@@ -234,7 +234,7 @@ public class APTUIHandler : PatcherUIHandlerBase
                 lock (this)
                 {
                     // Progress is fixed at 1, so only the elapsed time changes during install.
-                    UpdateProgressAnimation(1f, (Time.time - startTime));
+                    UpdateProgressAnimation(1f, Time.time - startTime);
                 }
                 UpdateLogs();
                 yield return null;
@@ -254,9 +254,9 @@ public class APTUIHandler : PatcherUIHandlerBase
     {
         bool requiredFieldsArePopulated = base.ValidateRequiredFields() &&
             m_AndroidBindingData.RequiredFieldsArePopulated() &&
-            !string.IsNullOrEmpty(m_VersionCodeIntegerField!.text);
+            !string.IsNullOrEmpty(m_VersionCodeIntegerField.text);
 
-        if (requiredFieldsArePopulated == true)
+        if (requiredFieldsArePopulated)
         {
             return true;
         }
@@ -268,7 +268,7 @@ public class APTUIHandler : PatcherUIHandlerBase
             PatchHelpers.AddRequiredFieldDecoration(k_RequiredFieldClassName, m_ApplicationPathTextField);
         }
         // Both problems are reported in one pass so the user sees every missing field at once.
-        if (m_AndroidBindingData.versionCode < 0 || string.IsNullOrEmpty(m_VersionCodeIntegerField!.text))
+        if (m_AndroidBindingData.versionCode < 0 || string.IsNullOrEmpty(m_VersionCodeIntegerField.text))
         {
             AAPLogger.LogAsync("Version Code is invalid. Version Code should be a positive integer that is greater than the existing Version Code.");
             AAPLogger.LogAsync("If existing Version Code is unknown, use the Query Version button to display it.");

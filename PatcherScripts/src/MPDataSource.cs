@@ -7,8 +7,8 @@ public class MPDataSource : PatchDataSourceBase
 {
     // data needed for binding. We create a wrapper around the patcher that uses strongly typed properties for zero-alloc data binding to the UI
 
-    [CreatePropertyAttribute] public string pickedFilePath;
-    [CreatePropertyAttribute] public bool skipSigning;
+    [CreateProperty] public string pickedFilePath;
+    [CreateProperty] public bool skipSigning;
 
     public string applicationDirectoryPath
     {
@@ -21,7 +21,7 @@ public class MPDataSource : PatchDataSourceBase
         }
     }
 
-    [CreatePropertyAttribute]
+    [CreateProperty]
     public bool enableRevealButton => noActionInProgress && hasValidApplicationPath;
     public bool hasValidApplicationPath => !string.IsNullOrEmpty(pickedFilePath) && PatchHelpers.FileOrDirectoryExists(pickedFilePath.Trim('"').TrimEnd('/', '\\'));
 

@@ -120,9 +120,7 @@ public static class PatchHelpers
 
     public static bool FileOrDirectoryExists(string path)
     {
-        bool isFile = File.Exists(path);
-        bool isDirectory = Directory.Exists(path);
-        return isFile || isDirectory;
+        return File.Exists(path) || Directory.Exists(path);
     }
 
     public static void PopulatePatchInputData(APTDataSource patchBindingData, PatchInput outPatchInput)
@@ -215,7 +213,7 @@ public static class PatchHelpers
     {
         foreach(VisualElement element in elements)
         {
-            if(element.ClassListContains(className) == false)
+            if(!element.ClassListContains(className))
             {
                 element.AddToClassList(className);
             }

@@ -88,7 +88,7 @@ public class PatcherUIHandlerBase : MonoBehaviour
         m_OpenLogButton?.RegisterCallback<ClickEvent>(_ => PatchHelpers.OpenFileWithDefaultApp(Application.consoleLogPath));
 
         // Language Dropdown
-        m_LanguageDropDown!.choices = PatchHelpers.GetLanguageOptions(m_PatchBindingData.localizedStrings);
+        m_LanguageDropDown.choices = PatchHelpers.GetLanguageOptions(m_PatchBindingData.localizedStrings);
 
         var currentLanguage = (int)m_PatchBindingData.localizedStrings.language;
         // A stored language index beyond the choice list falls back to the first entry. With 4

@@ -69,18 +69,15 @@ internal static class VersionChecker
             string[] fileLines = webRequest.downloadHandler.text.Split('\n');
             if (fileLines.Length >= 1)
             {
-                bool success;
                 // A failed parse leaves the version null, which makes TryGetNewerVersion report no
                 // newer version.
-                success = System.Version.TryParse(Application.version, out currentVersion);
-                if (!success)
+                if (!System.Version.TryParse(Application.version, out currentVersion))
                 {
                     webRequestFailed = true;
                     webRequestError = "Failed to parse version number to compare to server response.";
                 }
 
-                success = System.Version.TryParse(fileLines[0], out availableVersion);
-                if (!success)
+                if (!System.Version.TryParse(fileLines[0], out availableVersion))
                 {
                     webRequestFailed = true;
                     webRequestError = "Failed to parse version number from server response.";

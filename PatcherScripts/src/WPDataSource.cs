@@ -23,7 +23,7 @@ public class WPDataSource : PatchDataSourceBase
     /// A path to either an existing file or an existing folder counts as valid after the same
     /// trimming.
     /// </summary>
-    public bool hasValidApplicationPath => string.IsNullOrEmpty(filePath) == false && PatchHelpers.FileOrDirectoryExists(filePath.Trim('"').TrimEnd('/', '\\'));
+    public bool hasValidApplicationPath => !string.IsNullOrEmpty(filePath) && PatchHelpers.FileOrDirectoryExists(filePath.Trim('"').TrimEnd('/', '\\'));
 
     public void ClearAllData()
     {

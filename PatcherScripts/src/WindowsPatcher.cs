@@ -192,7 +192,7 @@ public class WindowsPatcher
                     continue;
                 }
 
-                AAPLogger.LogAsync("UnityPlayer library hash: {0}.", new[] { sha1 });
+                AAPLogger.LogAsync("UnityPlayer library hash: {0}.", sha1);
             }
             catch (IOException)
             {
@@ -221,7 +221,7 @@ public class WindowsPatcher
                 continue;
             }
 
-            AAPLogger.LogAsync("Patch hash value found. A patch is available for the specified {0}.", new[] { Path.GetFileName(filePath) });
+            AAPLogger.LogAsync("Patch hash value found. A patch is available for the specified {0}.", Path.GetFileName(filePath));
 
             // The download address is the feed root, the hash, then UnityPlayerP with the
             // lowercased extension of the target.
@@ -250,7 +250,7 @@ public class WindowsPatcher
 
                 patchedFile = webRequest.downloadHandler.data;
             }
-            AAPLogger.LogAsync("Download successful. File size: {0}", new[] { patchedFile.Length.ToString() });
+            AAPLogger.LogAsync("Download successful. File size: {0}", patchedFile.Length.ToString());
 
             Progress(onProgress, CalculateProgress(.20f, 1f, i, unityPlayerFiles.Count, 0.80f), "Writing patched file content to path '{0}'", filePath);
 
@@ -288,7 +288,7 @@ public class WindowsPatcher
             }
 
             Progress(onProgress, CalculateProgress(.20f, 1f, i, unityPlayerFiles.Count, 0.90f), "Success");
-            AAPLogger.LogAsync("Success, patched file can be found at {0}", new[] { filePath });
+            AAPLogger.LogAsync("Success, patched file can be found at {0}", filePath);
             patchApplied = true;
         }
 
@@ -340,7 +340,7 @@ public class WindowsPatcher
 
             for (int index = 0; index < architectures.Length; index++)
             {
-                string[] architectureFolders = System.Array.Empty<string>();
+                string[] architectureFolders = Array.Empty<string>();
                 try
                 {
                     architectureFolders = Directory.GetDirectories(Path.Combine(applicationFolder, architectures[index]));
@@ -365,7 +365,7 @@ public class WindowsPatcher
             {
                 // Search for any executables in the provided win app folder. Player executables should
                 // be in the same folder of "UnityPlayer.dll".
-                string[] executables = System.Array.Empty<string>();
+                string[] executables = Array.Empty<string>();
                 try
                 {
                     executables = Directory.GetFiles(applicationFolder, "*.exe", SearchOption.TopDirectoryOnly);
@@ -405,7 +405,6 @@ public class WindowsPatcher
     private static bool FindSha1ValueInListFile(string file, string sha1Value)
     {
         // A plain substring match, so any line that contains the hash counts as a hit.
-        bool patchFound = file.Contains(sha1Value);
-        return patchFound;
+        return file.Contains(sha1Value);
     }
 }
