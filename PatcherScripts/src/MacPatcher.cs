@@ -180,8 +180,8 @@ public class MacPatcher
         }
         AAPLogger.LogAsync("UnityPlayer library hash: {0}.", hash);
 
-        string patchListUrl = "https://security-patches.example/PATCHES_CHANNEL_ID/macplayers/list.txt";
-        string patchedListUrl =  "https://security-patches.example/PATCHES_CHANNEL_ID/macplayers/patched_list.txt";
+        string patchListUrl = kUnityPatchesUrl + "list.txt";
+        string patchedListUrl = kUnityPatchesUrl + "patched_list.txt";
 
         string patchList = null;
         string patchedList = null;

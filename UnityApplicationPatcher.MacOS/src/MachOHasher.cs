@@ -31,8 +31,8 @@ namespace UnityApplicationPatcher.MacOS
 
          fixed (byte* b = &image.GetPinnableReference())
          {
-            var segment64 = (SegmentCommand64*)(null);
-            var codeSignatureCommand = (CodeSignatureCommand*)(null);
+            SegmentCommand64* segment64 = null;
+            CodeSignatureCommand* codeSignatureCommand = null;
             // If there is no symtab command, the image keeps its full length.
             uint actualLinkEditEnd = image.Length;
 
@@ -173,7 +173,7 @@ namespace UnityApplicationPatcher.MacOS
             // Hashes the trimmed, unsigned slice, so the result does not change when the file is
             // re-signed.
             singleArchHashes.Add(new SingleArchHash {
-               Hash = HashUtils.ComputeHash(image.WholeBinary, (int)image.Offset, (int)image.Length, HashType.SHA1),
+               Hash = HashUtils.ComputeHash(image.WholeBinary, (int)image.Offset, (int)image.Length, kHashType),
                ArchCpuType = machHeader->cputype
             });
          }
@@ -223,7 +223,7 @@ namespace UnityApplicationPatcher.MacOS
                      {
                         // A slice that is not supported still takes a zero-filled 20-byte hash, so
                         // the slice count and positions stay the same.
-                        singleArchHashes.Add(new SingleArchHash { Hash = new byte[HashUtils.GetHashSizeInBytes(HashType.SHA1)], ArchCpuType = (CpuType)(uint)archCommand[i].cpuType });
+                        singleArchHashes.Add(new SingleArchHash { Hash = new byte[HashUtils.GetHashSizeInBytes(kHashType)], ArchCpuType = (CpuType)(uint)archCommand[i].cpuType });
 
                         continue;
                      }
@@ -294,7 +294,7 @@ namespace UnityApplicationPatcher.MacOS
             // order in the file. The concatenated 40 bytes are then hashed again.
             var combined = hashes[x86x64arm64 ? 0 : 1].Hash.Concat(hashes[x86x64arm64 ? 1 : 0].Hash).ToArray();
 
-            hash = HashUtils.WriteHashString(HashUtils.ComputeHash(combined, HashType.SHA1));
+            hash = HashUtils.WriteHashString(HashUtils.ComputeHash(combined, kHashType));
 
             return SigningError.Ok;
          }
