@@ -81,14 +81,10 @@ namespace UnityApplicationPatcher.MacOS
 
          for (int i = 0; i < data.Length; i++)
          {
-            int currv, rest;
             int currentValue = data[i];
 
-            currv = (currentValue >> 4);
-            rest = (currentValue & 0x0F);
-
-            hashNumber[2 * i] = DigitToHex((byte)currv);
-            hashNumber[2 * i + 1] = DigitToHex((byte)rest);
+            hashNumber[2 * i] = DigitToHex((byte)(currentValue >> 4));
+            hashNumber[2 * i + 1] = DigitToHex((byte)(currentValue & 0x0F));
          }
 
          return new string(hashNumber);
